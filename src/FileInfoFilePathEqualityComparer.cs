@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -15,7 +16,7 @@ namespace EvteZa.FileRoller
 
     public override int GetHashCode(FileInfo file)
     {
-      return file.FullName.GetHashCode();
+      return StringComparer.CurrentCultureIgnoreCase.GetHashCode(file.FullName);
     }
   }
 }

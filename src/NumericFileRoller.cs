@@ -139,8 +139,9 @@ namespace EvteZa.FileRoller
           // gets 3.
           ReIndex(files, 0);
         }
-        // The current index is read again here because reindexing may have lowered it.
-        ArchiveFile(GetCurrentIndex() + 1);
+        // The current index is read again here because reindexing may have lowered it, or left no
+        // archive at all when only one file is kept.
+        ArchiveFile(HasArchiveFiles ? GetCurrentIndex() + 1 : 0);
         return;
       }
       ArchiveFile(0);
@@ -171,8 +172,7 @@ namespace EvteZa.FileRoller
     /// </summary>
     public string GetFilePathWithIndex(int index)
     {
-      // The backslash separator ties the path format to Windows.
-      return string.Format(@"{0}\{1}", ArchiveDirectory, GetFileNameWithIndex(index));
+      return Path.Combine(ArchiveDirectory.ToString(), GetFileNameWithIndex(index));
     }
 
     /// <summary>
