@@ -41,7 +41,7 @@ namespace EvteZa.FileRoller
     /// <summary>
     /// Matches archive names such as "log.3.txt"; group 1 captures the index digits.
     /// </summary>
-    private String FilePattern { get { return string.Format(@"{0}\.([0-9]+)\.{1}", Regex.Escape(FileNameWithoutExtension), Regex.Escape(File.Extension.Replace(".", ""))); } }
+    private String FilePattern { get { return string.Format(@"^{0}\.([0-9]+){1}$", Regex.Escape(FileNameWithoutExtension), Regex.Escape(File.Extension)); } }
     public string FileNameWithoutExtension { get { return Path.GetFileNameWithoutExtension(File.Name); } }
     public bool HasArchiveFiles { get { return GetArchiveFiles().Any(f => Regex.IsMatch(f.Name, FilePattern)); } }
     /// <summary>
@@ -239,6 +239,7 @@ namespace EvteZa.FileRoller
     private void ReIndex(IEnumerable<FileInfo> files, int startIndex)
     {
       int nextIndex = startIndex;
+      files = files.ToList();
       //This forces unneeded intermediate steps. Would be best to avoid it, but skipping it makes other
       //more complex procedures necessary. I have accepted the tradeoff for performance.
       foreach (FileInfo file in files)
@@ -247,8 +248,7 @@ namespace EvteZa.FileRoller
         MoveToWithDates(file, file.FullName + ".tmp");
       }
       string newPath;
-      // The enumeration is rerun after the first loop; the source sequences reread the folder, so
-      // this loop relies on them yielding the same files again.
+      // The list holds the same FileInfo objects, which now point at their temporary names.
       foreach (FileInfo file in files)
       {
         newPath = GetFilePathWithIndex(nextIndex);

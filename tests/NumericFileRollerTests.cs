@@ -110,10 +110,25 @@ namespace EvteZa.FileRoller.Tests
       {
         File.WriteAllText(roller.GetFilePathWithIndex(i), "a" + i);
       }
+      File.WriteAllText(Path.Combine(Arch, "log.0.txt.bak"), "other");
+      File.WriteAllText(Path.Combine(Arch, "mylog.5.txt"), "other");
       File.WriteAllText(Source, "new");
       roller.Roll();
       Assert.Equal(expected, Contents(Arch, 3));
-      Assert.Equal(3, Directory.GetFiles(Arch).Length);
+      Assert.Equal(5, Directory.GetFiles(Arch).Length);
+      Assert.True(File.Exists(Path.Combine(Arch, "log.0.txt.bak")));
+      Assert.True(File.Exists(Path.Combine(Arch, "mylog.5.txt")));
+    }
+
+    [Fact]
+    public void SourceWithoutExtensionRollsInSequence()
+    {
+      NumericFileRoller roller = new NumericFileRoller(Path.Combine(dir, "log"), 3, NumericFileRoller.Options.KeepSourceFile);
+      File.WriteAllText(Path.Combine(dir, "log"), "v");
+      roller.Roll();
+      roller.Roll();
+      Assert.Equal(1, roller.GetCurrentIndex());
+      Assert.True(File.Exists(Path.Combine(dir, "log.1")));
     }
 
     [Fact]
