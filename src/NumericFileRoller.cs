@@ -57,9 +57,8 @@ namespace EvteZa.FileRoller
     /// <param name="options">Set of options for the rotation of files.</param>
     public NumericFileRoller(string filePath, int numFilesToKeep, Options options)
     {
-      FileInfo fileInfo = new FileInfo(filePath);
       // The archive folder defaults to the folder holding the source file.
-      InitFileRoller(filePath, fileInfo.Directory.FullName, numFilesToKeep, options);
+      InitFileRoller(filePath, new FileInfo(filePath).Directory.FullName, numFilesToKeep, options);
     }
 
     /// <summary>
@@ -247,12 +246,10 @@ namespace EvteZa.FileRoller
         //Temporarily rename files to avoid writing over them with next index. We do that to ensure the index of the original file stays the same when reordering.
         MoveToWithDates(file, file.FullName + ".tmp");
       }
-      string newPath;
       // The list holds the same FileInfo objects, which now point at their temporary names.
       foreach (FileInfo file in files)
       {
-        newPath = GetFilePathWithIndex(nextIndex);
-        MoveToWithDates(file, newPath);
+        MoveToWithDates(file, GetFilePathWithIndex(nextIndex));
         nextIndex++;
       }
     }
