@@ -41,7 +41,7 @@ namespace EvteZa.FileRoller
     /// <summary>
     /// Matches archive names such as "log.3.txt"; group 1 captures the index digits.
     /// </summary>
-    private String FilePattern { get { return string.Format(@"^{0}\.([0-9]+){1}$", Regex.Escape(FileNameWithoutExtension), Regex.Escape(File.Extension)); } }
+    private string FilePattern { get { return string.Format(@"^{0}\.([0-9]+){1}$", Regex.Escape(FileNameWithoutExtension), Regex.Escape(File.Extension)); } }
     public string FileNameWithoutExtension { get { return Path.GetFileNameWithoutExtension(File.Name); } }
     public bool HasArchiveFiles { get { return GetArchiveFiles().Any(f => Regex.IsMatch(f.Name, FilePattern)); } }
     /// <summary>
@@ -73,7 +73,7 @@ namespace EvteZa.FileRoller
       InitFileRoller(filePath, archivePath, numFilesToKeep, options);
     }
 
-    private void InitFileRoller(string filePath, string archivePath, int numFilesToKeep, NumericFileRoller.Options options)
+    private void InitFileRoller(string filePath, string archivePath, int numFilesToKeep, Options options)
     {
       File = new FileInfo(filePath);
       ArchiveDirectory = new DirectoryInfo(archivePath);
